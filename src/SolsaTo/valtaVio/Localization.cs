@@ -108,6 +108,8 @@ namespace DrameTec.FileUpload
 		//================================================================= 
 		private void ValidationCallback( object sender, ValidationEventArgs args ) 
 		{ 
+			if( args.Severity == XmlSeverityType.Warning )
+				return;
 			errors_string = errors_string + "  " + args.Message;
 			errors_number++;
 		}
