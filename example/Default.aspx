@@ -8,6 +8,8 @@
 		foreach (string name in Request.Files)
 		{
 			HttpPostedFile file = Request.Files[name];
+			if (file.FileName.Length == 0)
+				continue;
 			list.Append("<li>" + Server.HtmlEncode(name + ": " + file.FileName + " (" + file.ContentLength + " bytes)") + "</li>");
 		}
 		list.Append("<li>" + Server.HtmlEncode("Text: " + Request.Form["Text"]) + "</li></ul>");

@@ -3,6 +3,10 @@ using System.Web;
 using System.Web.UI;
 
 [assembly: System.Security.AllowPartiallyTrustedCallers()]
+[assembly: WebResource("DrameTec.FileUpload.Resources.Style.css", "text/css")]
+[assembly: WebResource("DrameTec.FileUpload.Resources.progress.gif", "image/gif")]
+[assembly: WebResource("DrameTec.FileUpload.Resources.obfus.ClientSide.js", "text/javascript")]
+[assembly: WebResource("DrameTec.StatusPanel.Resources.obfus.ClientSide.js", "text/javascript")]
 namespace DrameTec.FileUpload
 {
   internal class Modules

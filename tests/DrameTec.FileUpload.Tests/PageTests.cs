@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Web.UI;
 using Xunit;
 
@@ -20,12 +21,32 @@ namespace DrameTec.FileUpload.Tests
 		public void PageRendersAFreshKeyAndTheAllowedFormats()
 		{
 			string page = site.Get("/Default.aspx");
-			string key = System.Text.RegularExpressions.Regex.Match(page, "id=\"__DrameTecFileUploadKey__Progress\" value=\"(\\d+)\"").Groups[1].Value;
+			string key = Regex.Match(page, "id=\"__DrameTecFileUploadKey__Progress\" value=\"(\\d+)\"").Groups[1].Value;
 			Assert.NotEqual("", key);
 			Assert.NotEqual(key, site.NewKey());
 			Assert.Contains("new DrameTec.FileUploadProgress(\"Progress\",\"" + key + "\",", page);
 			Assert.Contains(",[[\"txt\",1000],[\"bin\",-1]],null);", page);
 			Assert.Contains("new DrameTec.StatusPanel.Instance(\"Status\");", page);
+		}
+
+		[Fact]
+		public void WebResourcesAreServedWithTheirContentTypes()
+		{
+			// in the page's order: the control's script and style, the panel's script, the progress image
+			string[] expected = {
+				"text/javascript", "DrameTec.FileUploadProgress = function",
+				"text/css", ".FileUploadProgress_ProgressBar {",
+				"text/javascript", "DrameTec.StatusPanel.Instance = function",
+				"image/gif", "GIF89a" };
+			MatchCollection urls = Regex.Matches(site.Get("/Default.aspx"), "/WebResource\\.axd[^\"]+");
+			Assert.Equal(4, urls.Count);
+			for (int i = 0; i < 4; i++)
+			{
+				string answer = site.Get(urls[i].Value.Replace("&amp;", "&"));
+				Assert.Contains("200 OK", answer);
+				Assert.Contains("Content-Type: " + expected[2 * i], answer);
+				Assert.Contains(expected[2 * i + 1], answer);
+			}
 		}
 
 		[Fact]
