@@ -92,7 +92,6 @@ namespace Microsoft.VisualStudio.WebHost
 		public override string GetHttpVersion() { return _version; }
 		public override string GetAppPath() { return "/"; }
 		public override string GetAppPathTranslated() { return _appPhysicalPath; }
-		public override string GetFilePathTranslated() { return MapPath(_path); }
 		public override string GetServerName() { return "127.0.0.1"; }
 		public override string GetRemoteAddress() { return ((IPEndPoint) _socket.RemoteEndPoint).Address.ToString(); }
 		public override int GetRemotePort() { return ((IPEndPoint) _socket.RemoteEndPoint).Port; }
