@@ -21,7 +21,7 @@ namespace DrameTec.FileUpload.Tests
 		public void PageRendersAFreshKeyAndTheAllowedFormats()
 		{
 			string page = site.Get("/Default.aspx");
-			string key = Regex.Match(page, "id=\"__DrameTecFileUploadKey__Progress\" value=\"(\\d+)\"").Groups[1].Value;
+			string key = Site.KeyIn(page);
 			Assert.NotEqual("", key);
 			Assert.NotEqual(key, site.NewKey());
 			Assert.Contains("new DrameTec.FileUploadProgress(\"Progress\",\"" + key + "\",", page);

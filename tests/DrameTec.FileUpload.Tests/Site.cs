@@ -101,9 +101,17 @@ namespace DrameTec.FileUpload.Tests
 			return Send("GET " + path + " HTTP/1.1\r\n", new byte[0], false);
 		}
 
+		/// <summary>
+		/// The key that a page renders in its control's hidden field
+		/// </summary>
+		public static string KeyIn(string page)
+		{
+			return Regex.Match(page, "id=\"__DrameTecFileUploadKey__Progress\" value=\"(\\d+)\"").Groups[1].Value;
+		}
+
 		public string NewKey()
 		{
-			return Regex.Match(Get("/Default.aspx"), "id=\"__DrameTecFileUploadKey__Progress\" value=\"(\\d+)\"").Groups[1].Value;
+			return KeyIn(Get("/Default.aspx"));
 		}
 
 		/// <summary>
