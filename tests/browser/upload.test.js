@@ -34,10 +34,10 @@ async function upload(files) {
 }
 
 test("txt over its limit", async () => {
-	const { shown, received } = await upload([["File1", "big.txt", 3000], ["File2", "a.bin", 5000]]);
+	const { shown, received } = await upload([["File1", "big.txt", 3000], ["File2", "a.bin", 5000000]]);
 	assert.equal(shown.display, "block");
-	assert.match(shown.list, /^big\.txt\s+2\.9Kb\s+rejected\s+a\.bin\s+4\.9Kb\s+uploaded$/);
-	assert.equal(received, "File2: a.bin (5000 bytes)Text: from the browser");
+	assert.match(shown.list, /^big\.txt\s+2\.9Kb\s+rejected\s+a\.bin\s+4\.8Mb\s+uploaded$/);
+	assert.equal(received, "File2: a.bin (5000000 bytes)Text: from the browser");
 });
 
 test("extension not allowed", async () => {
