@@ -196,10 +196,5 @@ namespace Microsoft.VisualStudio.WebHost
 			_socket.Shutdown(SocketShutdown.Both);
 			_socket.Close();
 		}
-
-		public override void CloseConnection()
-		{
-			_socket.Close();
-		}
 	}
 }
