@@ -1141,6 +1141,8 @@ namespace DrameTec.FileUpload
 							//update all content length
 							CurrentSize = foundAllContentLength;
 						}
+						else//the client disconnected: the rest will never come
+							throw new HttpException("The client disconnected during the upload");
 					}
 					#endregion
 
@@ -1190,6 +1192,7 @@ namespace DrameTec.FileUpload
 
 
 					//replace post data
+					ms.SetLength(ms.Position);//a cut file may leave its bytes behind the end
 					ms.Position = 0;
 					byte[] textParts = new byte[ms.Length];
 					ms.Read(textParts, 0, (int) ms.Length);

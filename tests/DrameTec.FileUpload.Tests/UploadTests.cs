@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,10 +20,10 @@ namespace DrameTec.FileUpload.Tests
 		}
 
 		/// <summary>
-		/// Posts the text field and the files (name, size) to the example page under a fresh key,
+		/// Posts the text field and the files (name, size) to a page under a fresh key,
 		/// polling the progress handler as the browser does until the page has answered
 		/// </summary>
-		private (string page, List<Dictionary<string, string>> polls, int length) Upload(bool streamed, params object[] files)
+		private (string page, List<Dictionary<string, string>> polls, int length) Upload(string page, bool streamed, params object[] files)
 		{
 			string key = site.NewKey();
 			MemoryStream body = new MemoryStream();
@@ -35,7 +36,7 @@ namespace DrameTec.FileUpload.Tests
 			}
 			write("------XyZ--\r\n");
 
-			Task<string> post = Task.Run(() => site.Send("POST /Default.aspx?DrameTecFileUploadSessionId=" + key + " HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=----XyZ\r\n", body.ToArray(), streamed));
+			Task<string> post = Task.Run(() => site.Send("POST /" + page + "?DrameTecFileUploadSessionId=" + key + " HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=----XyZ\r\n", body.ToArray(), streamed));
 			List<Dictionary<string, string>> polls = new List<Dictionary<string, string>>();
 			while (!post.IsCompleted)
 			{
@@ -58,7 +59,7 @@ namespace DrameTec.FileUpload.Tests
 		[InlineData(true)]
 		public void FilesAndFieldReachThePage(bool streamed)
 		{
-			var upload = Upload(streamed, "a.bin", 5000, "b.txt", 12);
+			var upload = Upload("Default.aspx", streamed, "a.bin", 5000, "b.txt", 12);
 			Assert.Contains("<li>File1: a.bin (5000 bytes)</li><li>File2: b.txt (12 bytes)</li><li>Text: some text</li>", upload.page);
 			Dictionary<string, string> last = Finished(upload);
 			Assert.Equal("2", last["FilesCount"]);
@@ -72,11 +73,34 @@ namespace DrameTec.FileUpload.Tests
 		[InlineData(false, "c.dat", 10, "-2")]
 		public void RejectedFileIsCutFromTheBody(bool streamed, string name, int size, string limit)
 		{
-			var upload = Upload(streamed, name, size, "a.bin", 5000);
+			var upload = Upload("Default.aspx", streamed, name, size, "a.bin", 5000);
 			Assert.Contains("<ul id=\"received\"><li>File2: a.bin (5000 bytes)</li><li>Text: some text</li></ul>", upload.page);
 			string rejected = name + "/" + size + "/" + limit;
 			Assert.Contains(upload.polls, p => p["CurrentException"] == rejected);
 			Assert.Equal(rejected + "\\\\na.bin/5000", Finished(upload)["UploadedList"]);
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void CutLeavesNothingOfTheFileBehindTheBody(bool streamed)
+		{
+			var upload = Upload("Echo.aspx", streamed, "big.txt", 3000);
+			Assert.EndsWith("\r\n\r\n------XyZ\r\nContent-Disposition: form-data; name=\"Text\"\r\n\r\nsome text\r\n------XyZ--\r\n", upload.page);
+		}
+
+		[Fact]
+		public void UploadTheClientAbandonsEndsInAnError()
+		{
+			using (TcpClient client = new TcpClient("127.0.0.1", site.Port))
+			{
+				NetworkStream stream = client.GetStream();
+				byte[] head = Encoding.ASCII.GetBytes("POST /Default.aspx?DrameTecFileUploadSessionId=" + site.NewKey() + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: multipart/form-data; boundary=----XyZ\r\nContent-Length: 100000\r\n\r\n------XyZ\r\n");
+				stream.Write(head, 0, head.Length);
+				client.Client.Shutdown(SocketShutdown.Send);
+				client.ReceiveTimeout = 10000;
+				Assert.StartsWith("HTTP/1.1 500 ", new StreamReader(stream).ReadToEnd());
+			}
 		}
 
 		[Fact]

@@ -57,8 +57,8 @@ namespace DrameTec.FileUpload
 			if( path.Substring( 0, 1 ) == "/" )
 			{
 				// first get the physical root by comparing the project item path with the BrowseURL
-				string FullPath = ProjectProperties("FullPath").Replace( "\\", "/" );
-				string BrowseURL = ProjectProperties("BrowseURL");
+				string FullPath = ProjectProperties("FullPath").Replace( "\\", "/" ).TrimEnd( '/' );
+				string BrowseURL = ProjectProperties("BrowseURL").TrimEnd( '/' );
 				
 				// compare the 2 strings from end
 				int i = FullPath.Length - 1;
@@ -72,7 +72,7 @@ namespace DrameTec.FileUpload
 
 				if( i >= 0 && j >= 0 )
 					return
-						ProjectProperties("FullPath").Substring( 0, i + 2 ) +
+						ProjectProperties("FullPath").Substring( 0, i + 1 ) +
 						"\\" +
 						path.Replace( "/", "\\" ).Substring( 1, path.Length - 1 );
 				else
