@@ -47,7 +47,7 @@ namespace DrameTec.FileUpload
         UploadProgressModule.SetPoller(keyString,"1");
         if (UploadProgressModule.GetCurrentException(keyString).Length > 0)
           UploadProgressModule.SetBlocker(keyString,"1");
-        else if (UploadProgressModule.GetTotalSize(keyString) == UploadProgressModule.GetCurrentSize(keyString))
+        else if (UploadProgressModule.GetTotalSize(keyString) > 0 && UploadProgressModule.GetTotalSize(keyString) == UploadProgressModule.GetCurrentSize(keyString))//0: not begun
           UploadProgressModule.SetBlocker(keyString,"1");
       }catch{
         w.Write("try{this.Uploaded.RequestSize = 0;}catch(e){}");
