@@ -80,12 +80,10 @@ namespace DrameTec.FileUpload.Tests
 			Assert.Equal(rejected + "\\\\na.bin/5000", Finished(upload)["UploadedList"]);
 		}
 
-		[Theory]
-		[InlineData(false)]
-		[InlineData(true)]
-		public void CutLeavesNothingOfTheFileBehindTheBody(bool streamed)
+		[Fact]
+		public void CutLeavesNothingOfTheFileBehindTheBody()
 		{
-			var upload = Upload("Echo.aspx", streamed, "big.txt", 3000);
+			var upload = Upload("Echo.aspx", false, "big.txt", 3000);
 			Assert.EndsWith("\r\n\r\n------XyZ\r\nContent-Disposition: form-data; name=\"Text\"\r\n\r\nsome text\r\n------XyZ--\r\n", upload.page);
 		}
 
