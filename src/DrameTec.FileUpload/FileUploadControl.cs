@@ -252,9 +252,9 @@ namespace DrameTec.FileUpload{
       FieldsReader fieldsReader = new FieldsReader(Page, LocalizationFile, Design());
 
 		  writer.Write("\n\n<!--  obout FileUploadProgress component  version "+Version+"   www.vendor.example    -->\n\n");
-      if (! Page.ClientScript.IsClientScriptBlockRegistered("valtaVioProgress"))
+      if (! Page.ClientScript.IsClientScriptBlockRegistered("oboutFileUploadProgress"))
       {
-        Page.ClientScript.RegisterClientScriptBlock(GetType(), "valtaVioProgress","");
+        Page.ClientScript.RegisterClientScriptBlock(GetType(), "oboutFileUploadProgress","");
         writer.Write("<script type=\"text/javascript\" src=\""+Page.ClientScript.GetWebResourceUrl(GetType(),"DrameTec.FileUpload.Resources.obfus.ClientSide.js")+"\"></script>");
         writer.Write("<link rel=\"stylesheet\" href=\""+styleFileName+"\" media=\"all\" />");
       }
