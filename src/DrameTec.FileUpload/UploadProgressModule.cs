@@ -725,7 +725,7 @@ namespace DrameTec.FileUpload
 													cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 													lastEndBlankHeader = cLength;
 
-													check = ckeckFileLength(CurrentFileName.ToString(), cLength);
+													check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 													if (check != 0)//abort
 													{
@@ -786,7 +786,7 @@ namespace DrameTec.FileUpload
 										cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 										lastEndBlankHeader = cLength;
 
-										long check = ckeckFileLength(CurrentFileName.ToString(), cLength);
+										long check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 										if (check != 0)//abort
 										{
@@ -848,7 +848,7 @@ namespace DrameTec.FileUpload
 									lastEndBlankHeader = cLength;
 
 
-									long check = ckeckFileLength(CurrentFileName.ToString(), cLength);
+									long check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 									if (check != 0)//abort
 									{
@@ -956,7 +956,7 @@ namespace DrameTec.FileUpload
 														cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 														lastEndBlankHeader = cLength;
 
-														check = ckeckFileLength(CurrentFileName.ToString(), cLength);
+														check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 														if (check != 0)//abort
 														{
@@ -1019,7 +1019,7 @@ namespace DrameTec.FileUpload
 											cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 											lastEndBlankHeader = cLength;
 
-											long check = ckeckFileLength(CurrentFileName.ToString(), cLength);
+											long check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 											if (check != 0)//abort
 											{
@@ -1079,7 +1079,7 @@ namespace DrameTec.FileUpload
 										cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 										lastEndBlankHeader = cLength;
 
-										long check = ckeckFileLength(CurrentFileName.ToString(), cLength);
+										long check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 										if (check != 0)//abort
 										{
@@ -1152,7 +1152,7 @@ namespace DrameTec.FileUpload
 						long last = app.Context.Request.ContentLength - lastEndBlankLine;
 						lastEndBlankLine = -1;
 						lastEndBlankHeader = last;
-						long check = ckeckFileLength(CurrentFileName.ToString(), last);
+						long check = checkFileLength(CurrentFileName.ToString(), last);
 
 						if (check != 0)//abort
 						{
@@ -1421,7 +1421,7 @@ namespace DrameTec.FileUpload
 
 
 		/// <summary>
-		/// Call when to stop caldera
+		/// Call when to stop request
 		/// </summary>
 		/// <param name="guid">Response key</param>
 		/// <param name="filename">Small file name</param>
@@ -1496,7 +1496,7 @@ namespace DrameTec.FileUpload
 		/// <param name="filename">File name</param>
 		/// <param name="size">current size</param>
 		/// <returns></returns>
-		private long ckeckFileLength(string filename, long size)
+		private long checkFileLength(string filename, long size)
 		{
 			//file size checking here
 			string extension = "";

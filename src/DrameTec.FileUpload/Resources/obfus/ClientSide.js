@@ -56,7 +56,7 @@ DrameTec.FileUploadProgress = function (id, key, progressImageUrl, handlerUrl, r
 			.replace("%SECONDS%", two(seconds % 60));
 	}
 
-	// the rule of UploadProgressModule.ckeckFileLength: no extension counts as "*", an empty list admits all
+	// the rule of UploadProgressModule.checkFileLength: no extension counts as "*", an empty list admits all
 	function allowed(fileName)
 	{
 		var dot = fileName.lastIndexOf(".");
