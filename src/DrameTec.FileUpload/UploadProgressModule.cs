@@ -650,7 +650,7 @@ namespace DrameTec.FileUpload
 
 				long foundAllContentLength = 0;
 				long haveAllReadLength = 0;
-				long foundAllContentLengthC = -1;
+				long separatorStart = -1;
 
 				if (app.Context.Request.ContentLength > 0)
 				{
@@ -666,8 +666,8 @@ namespace DrameTec.FileUpload
 
 					//currently readed count
 					long numBytes = 0;
-					//currently network required count
-					long neededBytes = 0;
+					//currently network read count
+					long readBytes = 0;
 
 					//buffer size
 					int NetworkBytesNeeded = 1024;
@@ -682,28 +682,28 @@ namespace DrameTec.FileUpload
 						haveAllReadLength = chunk.Length;
 					}
 
-					string foundedSeparator = null;
+					string foundSeparator = null;
 					long separatorIndex = 0;
 
 					long cLength;
 
 					long lastEndBlankLine = -1;
-					long deleteLength = -1;
-					long lastEndBlankHeader = -1;
+					long deleteFrom = -1;
+					long lastFileLength = -1;
 
 					if (foundAllContentLength == app.Context.Request.ContentLength)//all content is already preloaded
 					{
-						if (foundedSeparator == null)//not found last separator
+						if (foundSeparator == null)//not found last separator
 						{
 							//search last separator, next to current content offset length
-							separatorIndex = searchSeparator(separatorPrefix, contentBuffer, 0, numBytes, out foundedSeparator, out foundAllContentLengthC);
+							separatorIndex = searchSeparator(separatorPrefix, contentBuffer, 0, numBytes, out foundSeparator, out separatorStart);
 						}
 
-						if (foundedSeparator != null)//we found something
+						if (foundSeparator != null)//we found something
 						{
 							string foundfileName = null;
-							long searchFile = searchFileName(app.Context, foundedSeparator, contentBuffer, separatorIndex, numBytes - separatorIndex, out foundfileName, out foundAllContentLengthC);
-							while (searchFile > 0 || foundAllContentLengthC >= 0)
+							long searchFile = searchFileName(app.Context, foundSeparator, contentBuffer, separatorIndex, numBytes - separatorIndex, out foundfileName, out separatorStart);
+							while (searchFile > 0 || separatorStart >= 0)
 							{
 								if (searchFile > 0)
 								{
@@ -722,28 +722,28 @@ namespace DrameTec.FileUpload
 												if (lastEndBlankLine >= 0)
 												{
 													//close previus header
-													cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
-													lastEndBlankHeader = cLength;
+													cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
+													lastFileLength = cLength;
 
 													check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 													if (check != 0)//abort
 													{
-														CurrentSize = foundAllContentLengthC;
-														stopRequest(guid, CurrentFileName.ToString(), check, lastEndBlankHeader);
-														ms.Position = deleteLength;
+														CurrentSize = separatorStart;
+														stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+														ms.Position = deleteFrom;
 														ms.Write(new byte[2] {
 													13,
 													10
 												}
 														, 0, 2);
-														ms.Write(contentBuffer, (int) foundAllContentLengthC, (int) (numBytes - foundAllContentLengthC));
-														haveAllReadLength -= foundAllContentLengthC + haveAllReadLength - numBytes - deleteLength - 2;
+														ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
+														haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
 													}
 													lastEndBlankLine = -1;
 
-													deleteLength = -1;
+													deleteFrom = -1;
 												}
 												//next
 												if (UploadedList.ToString() == string.Empty)
@@ -757,10 +757,10 @@ namespace DrameTec.FileUpload
 												//file length
 
 
-												if (lastEndBlankHeader >= 0)
+												if (lastFileLength >= 0)
 												{
-													UploadedList = UploadedList.ToString() + "/" + lastEndBlankHeader.ToString();
-													lastEndBlankHeader = -1;
+													UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+													lastFileLength = -1;
 												}
 
 												if (check != 0)
@@ -775,7 +775,7 @@ namespace DrameTec.FileUpload
 											CurrentFileIndex++;
 											CurrentFileNumber = CurrentFileIndex;
 											lastEndBlankLine = searchFile + haveAllReadLength - numBytes;
-											deleteLength = foundAllContentLengthC + haveAllReadLength - numBytes - 2;
+											deleteFrom = separatorStart + haveAllReadLength - numBytes - 2;
 										}
 
 
@@ -783,23 +783,23 @@ namespace DrameTec.FileUpload
 									if (!newFound && lastEndBlankLine >= 0)
 									{
 										//found end of file blank
-										cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
-										lastEndBlankHeader = cLength;
+										cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
+										lastFileLength = cLength;
 
 										long check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 										if (check != 0)//abort
 										{
-											CurrentSize = foundAllContentLengthC;
-											stopRequest(guid, CurrentFileName.ToString(), check, lastEndBlankHeader);
-											ms.Position = deleteLength;
+											CurrentSize = separatorStart;
+											stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+											ms.Position = deleteFrom;
 											ms.Write(new byte[2] {
 											13,
 											10
 										}
 											, 0, 2);
-											ms.Write(contentBuffer, (int) foundAllContentLengthC, (int) (numBytes - foundAllContentLengthC));
-											haveAllReadLength -= foundAllContentLengthC + haveAllReadLength - numBytes - deleteLength - 2;
+											ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
+											haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
 										}
 										if (CurrentFileName.ToString() != string.Empty)
@@ -814,10 +814,10 @@ namespace DrameTec.FileUpload
 												UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
 											}
 											//file length
-											if (lastEndBlankHeader >= 0)
+											if (lastFileLength >= 0)
 											{
-												UploadedList = UploadedList.ToString() + "/" + lastEndBlankHeader.ToString();
-												lastEndBlankHeader = -1;
+												UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+												lastFileLength = -1;
 											}
 
 											if (check != 0)
@@ -829,13 +829,13 @@ namespace DrameTec.FileUpload
 										}
 										lastEndBlankLine = -1;
 
-										deleteLength = -1;
+										deleteFrom = -1;
 
 
 									}
 
 									foundfileName = null;
-									searchFile = searchFileName(app.Context, foundedSeparator, contentBuffer, separatorIndex, numBytes - separatorIndex, out foundfileName, out foundAllContentLengthC);
+									searchFile = searchFileName(app.Context, foundSeparator, contentBuffer, separatorIndex, numBytes - separatorIndex, out foundfileName, out separatorStart);
 								}
 								else
 								{
@@ -844,24 +844,24 @@ namespace DrameTec.FileUpload
 										break;
 									}
 									//found end of file blank
-									cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
-									lastEndBlankHeader = cLength;
+									cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
+									lastFileLength = cLength;
 
 
 									long check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 									if (check != 0)//abort
 									{
-										CurrentSize = foundAllContentLengthC;
-										stopRequest(guid, CurrentFileName.ToString(), check, lastEndBlankHeader);
-										ms.Position = deleteLength;
+										CurrentSize = separatorStart;
+										stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+										ms.Position = deleteFrom;
 										ms.Write(new byte[2] {
 										13,
 										10
 									}
 										, 0, 2);
-										ms.Write(contentBuffer, (int) foundAllContentLengthC, (int) (numBytes - foundAllContentLengthC));
-										haveAllReadLength -= foundAllContentLengthC + haveAllReadLength - numBytes - deleteLength - 2;
+										ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
+										haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
 									}
 									if (CurrentFileName.ToString() != string.Empty)
@@ -876,10 +876,10 @@ namespace DrameTec.FileUpload
 											UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
 										}
 										//file length
-										if (lastEndBlankHeader >= 0)
+										if (lastFileLength >= 0)
 										{
-											UploadedList = UploadedList.ToString() + "/" + lastEndBlankHeader.ToString();
-											lastEndBlankHeader = -1;
+											UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+											lastFileLength = -1;
 										}
 
 										if (check != 0)
@@ -891,7 +891,7 @@ namespace DrameTec.FileUpload
 									}
 									lastEndBlankLine = -1;
 
-									deleteLength = -1;
+									deleteFrom = -1;
 									break;
 								}
 							}
@@ -909,31 +909,31 @@ namespace DrameTec.FileUpload
 							NetworkBytesNeeded = (int) ((app.Context.Request.ContentLength - foundAllContentLength));
 						}
 						chunk = new byte[NetworkBytesNeeded];
-						neededBytes = wr.ReadEntityBody(chunk, NetworkBytesNeeded);
+						readBytes = wr.ReadEntityBody(chunk, NetworkBytesNeeded);
 
-						if (neededBytes > 0)//we have some data
+						if (readBytes > 0)//we have some data
 						{
 							//copy to temporary variable
-							Array.Copy(chunk, 0, contentBuffer, numBytes, neededBytes);
+							Array.Copy(chunk, 0, contentBuffer, numBytes, readBytes);
 
 							//update all content length
-							numBytes += neededBytes;
-							foundAllContentLength += neededBytes;
-							haveAllReadLength += neededBytes;
+							numBytes += readBytes;
+							foundAllContentLength += readBytes;
+							haveAllReadLength += readBytes;
 
 							//write readed data to virtual stream
-							ms.Write(chunk, 0, (int) neededBytes);
+							ms.Write(chunk, 0, (int) readBytes);
 
-							if (foundedSeparator == null)//not found last separator
+							if (foundSeparator == null)//not found last separator
 							{
-								separatorIndex = searchSeparator(separatorPrefix, contentBuffer, 0, numBytes, out foundedSeparator, out foundAllContentLengthC);
+								separatorIndex = searchSeparator(separatorPrefix, contentBuffer, 0, numBytes, out foundSeparator, out separatorStart);
 							}
 
-							if (foundedSeparator != null)//we found something
+							if (foundSeparator != null)//we found something
 							{
 								string foundfileName = null;
-								long searchFile = searchFileName(app.Context, foundedSeparator, contentBuffer, separatorIndex, numBytes - separatorIndex, out foundfileName, out foundAllContentLengthC);
-								while (searchFile > 0 || foundAllContentLengthC >= 0)
+								long searchFile = searchFileName(app.Context, foundSeparator, contentBuffer, separatorIndex, numBytes - separatorIndex, out foundfileName, out separatorStart);
+								while (searchFile > 0 || separatorStart >= 0)
 								{
 									if (searchFile > 0)
 									{
@@ -953,29 +953,29 @@ namespace DrameTec.FileUpload
 													{
 
 														//close previus header
-														cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
-														lastEndBlankHeader = cLength;
+														cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
+														lastFileLength = cLength;
 
 														check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 														if (check != 0)//abort
 														{
-															stopRequest(guid, CurrentFileName.ToString(), check, lastEndBlankHeader);
-															ms.Position = deleteLength;
+															stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+															ms.Position = deleteFrom;
 															ms.Write(new byte[2] {
 														13,
 														10
 													}
 															, 0, 2);
 
-															ms.Write(contentBuffer, (int) foundAllContentLengthC, (int) (numBytes - foundAllContentLengthC));
-															haveAllReadLength -= foundAllContentLengthC + haveAllReadLength - numBytes - deleteLength - 2;
+															ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
+															haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
 
 														}
 														lastEndBlankLine = -1;
 
-														deleteLength = -1;
+														deleteFrom = -1;
 													}
 													//next
 													if (UploadedList.ToString() == string.Empty)
@@ -989,10 +989,10 @@ namespace DrameTec.FileUpload
 													//file length
 
 
-													if (lastEndBlankHeader >= 0)
+													if (lastFileLength >= 0)
 													{
-														UploadedList = UploadedList.ToString() + "/" + lastEndBlankHeader.ToString();
-														lastEndBlankHeader = -1;
+														UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+														lastFileLength = -1;
 													}
 
 													if (check != 0)
@@ -1003,7 +1003,7 @@ namespace DrameTec.FileUpload
 												}
 
 												lastEndBlankLine = searchFile + haveAllReadLength - numBytes;
-												deleteLength = foundAllContentLengthC + haveAllReadLength - numBytes - 2;
+												deleteFrom = separatorStart + haveAllReadLength - numBytes - 2;
 
 												CurrentFileName = getFileName(foundfileName);
 												CurrentFileIndex++;
@@ -1016,23 +1016,23 @@ namespace DrameTec.FileUpload
 										if (!newFound && lastEndBlankLine >= 0)
 										{
 											//found end of file blank
-											cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
-											lastEndBlankHeader = cLength;
+											cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
+											lastFileLength = cLength;
 
 											long check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 											if (check != 0)//abort
 											{
-												stopRequest(guid, CurrentFileName.ToString(), check, lastEndBlankHeader);
-												ms.Position = deleteLength;
+												stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+												ms.Position = deleteFrom;
 												ms.Write(new byte[2] {
 												13,
 												10
 											}
 												, 0, 2);
 
-												ms.Write(contentBuffer, (int) foundAllContentLengthC, (int) (numBytes - foundAllContentLengthC));
-												haveAllReadLength -= foundAllContentLengthC + haveAllReadLength - numBytes - deleteLength - 2;
+												ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
+												haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
 											}
 											if (CurrentFileName.ToString() != string.Empty)
@@ -1047,10 +1047,10 @@ namespace DrameTec.FileUpload
 													UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
 												}
 												//file length
-												if (lastEndBlankHeader >= 0)
+												if (lastFileLength >= 0)
 												{
-													UploadedList = UploadedList.ToString() + "/" + lastEndBlankHeader.ToString();
-													lastEndBlankHeader = -1;
+													UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+													lastFileLength = -1;
 												}
 
 												if (check != 0)
@@ -1063,10 +1063,10 @@ namespace DrameTec.FileUpload
 											}
 											lastEndBlankLine = -1;
 
-											deleteLength = -1;
+											deleteFrom = -1;
 										}
 										foundfileName = null;
-										searchFile = searchFileName(app.Context, foundedSeparator, contentBuffer, separatorIndex, numBytes - separatorIndex, out foundfileName, out foundAllContentLengthC);
+										searchFile = searchFileName(app.Context, foundSeparator, contentBuffer, separatorIndex, numBytes - separatorIndex, out foundfileName, out separatorStart);
 									}
 									else
 									{
@@ -1076,23 +1076,23 @@ namespace DrameTec.FileUpload
 										}
 
 										//found end of file blank
-										cLength = foundAllContentLengthC + haveAllReadLength - numBytes - lastEndBlankLine - 2;
-										lastEndBlankHeader = cLength;
+										cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
+										lastFileLength = cLength;
 
 										long check = checkFileLength(CurrentFileName.ToString(), cLength);
 
 										if (check != 0)//abort
 										{
-											stopRequest(guid, CurrentFileName.ToString(), check, lastEndBlankHeader);
-											ms.Position = deleteLength;
+											stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+											ms.Position = deleteFrom;
 											ms.Write(new byte[2] {
 												13,
 												10
 											}
 											, 0, 2);
 
-											ms.Write(contentBuffer, (int) foundAllContentLengthC, (int) (numBytes - foundAllContentLengthC));
-											haveAllReadLength -= foundAllContentLengthC + haveAllReadLength - numBytes - deleteLength - 2;
+											ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
+											haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 										}
 										if (CurrentFileName.ToString() != string.Empty)
 										{
@@ -1106,10 +1106,10 @@ namespace DrameTec.FileUpload
 												UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
 											}
 											//file length
-											if (lastEndBlankHeader >= 0)
+											if (lastFileLength >= 0)
 											{
-												UploadedList = UploadedList.ToString() + "/" + lastEndBlankHeader.ToString();
-												lastEndBlankHeader = -1;
+												UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+												lastFileLength = -1;
 											}
 
 											if (check != 0)
@@ -1123,20 +1123,20 @@ namespace DrameTec.FileUpload
 
 										lastEndBlankLine = -1;
 
-										deleteLength = -1;
+										deleteFrom = -1;
 										break;
 									}
 								}
 							}
 
 							//protect from over read out of readable content
-							separatorIndex -= (numBytes - neededBytes);
+							separatorIndex -= (numBytes - readBytes);
 							if (separatorIndex < 0)
 								separatorIndex = 0;
 
 
-							Array.Copy(chunk, 0, contentBuffer, 0, neededBytes);
-							numBytes = neededBytes;
+							Array.Copy(chunk, 0, contentBuffer, 0, readBytes);
+							numBytes = readBytes;
 
 							//update all content length
 							CurrentSize = foundAllContentLength;
@@ -1151,12 +1151,12 @@ namespace DrameTec.FileUpload
 						//found end of file blank
 						long last = app.Context.Request.ContentLength - lastEndBlankLine;
 						lastEndBlankLine = -1;
-						lastEndBlankHeader = last;
+						lastFileLength = last;
 						long check = checkFileLength(CurrentFileName.ToString(), last);
 
 						if (check != 0)//abort
 						{
-							stopRequest(guid, CurrentFileName.ToString(), check, lastEndBlankHeader);
+							stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
 
 						}
 
@@ -1174,10 +1174,10 @@ namespace DrameTec.FileUpload
 							UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
 						}
 						//file length
-						if (lastEndBlankHeader >= 0)
+						if (lastFileLength >= 0)
 						{
-							UploadedList = UploadedList.ToString() + "/" + lastEndBlankHeader.ToString();
-							lastEndBlankHeader = -1;
+							UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+							lastFileLength = -1;
 						}
 
 					}
