@@ -196,7 +196,7 @@ namespace DrameTec.FileUpload
 					cont = false;
 					for (i = 0; i < _keys.Count; i++)
 					{
-						if (DateTime.Compare(DateTime.Now, ((Key)_keys[i]).Time.AddHours(2)) > 0)
+						if (DateTime.Compare(DateTime.Now, _keys[i].Time.AddHours(2)) > 0)
 						{
 							//removing old
 							cont = true;
@@ -229,7 +229,7 @@ namespace DrameTec.FileUpload
 					//search if already using
 					for (int i = 0; i < _keys.Count; i++)
 					{
-						if (((Key)_keys[i]).Value == ret)
+						if (_keys[i].Value == ret)
 						{
 							cont = true;
 							break;
@@ -251,9 +251,9 @@ namespace DrameTec.FileUpload
 			{
 				for (i = 0; i < _keys.Count; i++)
 				{
-					if (((Key)_keys[i]).Value == key)
+					if (_keys[i].Value == key)
 					{
-						afs = ((Key)_keys[i]).Afs;
+						afs = _keys[i].Afs;
 						break;
 					}
 				}
@@ -269,7 +269,7 @@ namespace DrameTec.FileUpload
 			{
 				for (i = 0; i < _keys.Count; i++)
 				{
-					if (((Key)_keys[i]).Value == key)
+					if (_keys[i].Value == key)
 					{
 						ret = true;
 						break;
@@ -287,9 +287,9 @@ namespace DrameTec.FileUpload
 			{
 				for (i = 0; i < _keys.Count; i++)
 				{
-					if (((Key)_keys[i]).Value == key)
+					if (_keys[i].Value == key)
 					{
-						ret = ((Key)_keys[i]);
+						ret = _keys[i];
 						break;
 					}
 				}
@@ -304,7 +304,7 @@ namespace DrameTec.FileUpload
 			{
 				for (i = 0; i < _keys.Count; i++)
 				{
-					if (((Key)_keys[i]).Value == key)
+					if (_keys[i].Value == key)
 					{
 						//removing old
 						_keys.Remove(i);
@@ -574,8 +574,8 @@ namespace DrameTec.FileUpload
 				return false;
 
 			if (httpContext.Request.HttpMethod == "POST")//send method
-				if (httpContext.Request.QueryString["" + sessionPropertyName] != null)//and session var key
-					if (httpContext.Request.QueryString["" + sessionPropertyName].Length > 0)//and session var key length > 0
+				if (httpContext.Request.QueryString[sessionPropertyName] != null)//and session var key
+					if (httpContext.Request.QueryString[sessionPropertyName].Length > 0)//and session var key length > 0
 						return true;
 			return false;
 
@@ -715,7 +715,7 @@ namespace DrameTec.FileUpload
 										{
 
 											newFound = true;
-											if (CurrentFileName.ToString() != string.Empty)
+											if (CurrentFileName != string.Empty)
 											{
 												//i have uploadded previus file
 												long check = 0;
@@ -725,12 +725,12 @@ namespace DrameTec.FileUpload
 													cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 													lastFileLength = cLength;
 
-													check = checkFileLength(CurrentFileName.ToString(), cLength);
+													check = checkFileLength(CurrentFileName, cLength);
 
 													if (check != 0)//abort
 													{
 														CurrentSize = separatorStart;
-														stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+														stopRequest(guid, CurrentFileName, check, lastFileLength);
 														ms.Position = deleteFrom;
 														ms.Write(new byte[2] {
 													13,
@@ -746,26 +746,26 @@ namespace DrameTec.FileUpload
 													deleteFrom = -1;
 												}
 												//next
-												if (UploadedList.ToString() == string.Empty)
+												if (UploadedList == string.Empty)
 												{
-													UploadedList = CurrentFileName.ToString();
+													UploadedList = CurrentFileName;
 												}
 												else
 												{
-													UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
+													UploadedList = UploadedList + "\\n" + CurrentFileName;
 												}
 												//file length
 
 
 												if (lastFileLength >= 0)
 												{
-													UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+													UploadedList = UploadedList + "/" + lastFileLength.ToString();
 													lastFileLength = -1;
 												}
 
 												if (check != 0)
 												{
-													UploadedList = UploadedList.ToString() + "/" + check.ToString();
+													UploadedList = UploadedList + "/" + check.ToString();
 												}
 
 											}
@@ -786,12 +786,12 @@ namespace DrameTec.FileUpload
 										cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 										lastFileLength = cLength;
 
-										long check = checkFileLength(CurrentFileName.ToString(), cLength);
+										long check = checkFileLength(CurrentFileName, cLength);
 
 										if (check != 0)//abort
 										{
 											CurrentSize = separatorStart;
-											stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+											stopRequest(guid, CurrentFileName, check, lastFileLength);
 											ms.Position = deleteFrom;
 											ms.Write(new byte[2] {
 											13,
@@ -802,27 +802,27 @@ namespace DrameTec.FileUpload
 											haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
 										}
-										if (CurrentFileName.ToString() != string.Empty)
+										if (CurrentFileName != string.Empty)
 										{
 											//next
-											if (UploadedList.ToString() == string.Empty)
+											if (UploadedList == string.Empty)
 											{
-												UploadedList = CurrentFileName.ToString();
+												UploadedList = CurrentFileName;
 											}
 											else
 											{
-												UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
+												UploadedList = UploadedList + "\\n" + CurrentFileName;
 											}
 											//file length
 											if (lastFileLength >= 0)
 											{
-												UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+												UploadedList = UploadedList + "/" + lastFileLength.ToString();
 												lastFileLength = -1;
 											}
 
 											if (check != 0)
 											{
-												UploadedList = UploadedList.ToString() + "/" + check.ToString();
+												UploadedList = UploadedList + "/" + check.ToString();
 											}
 
 											CurrentFileName = string.Empty;
@@ -848,12 +848,12 @@ namespace DrameTec.FileUpload
 									lastFileLength = cLength;
 
 
-									long check = checkFileLength(CurrentFileName.ToString(), cLength);
+									long check = checkFileLength(CurrentFileName, cLength);
 
 									if (check != 0)//abort
 									{
 										CurrentSize = separatorStart;
-										stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+										stopRequest(guid, CurrentFileName, check, lastFileLength);
 										ms.Position = deleteFrom;
 										ms.Write(new byte[2] {
 										13,
@@ -864,27 +864,27 @@ namespace DrameTec.FileUpload
 										haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
 									}
-									if (CurrentFileName.ToString() != string.Empty)
+									if (CurrentFileName != string.Empty)
 									{
 										//next
-										if (UploadedList.ToString() == string.Empty)
+										if (UploadedList == string.Empty)
 										{
-											UploadedList = CurrentFileName.ToString();
+											UploadedList = CurrentFileName;
 										}
 										else
 										{
-											UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
+											UploadedList = UploadedList + "\\n" + CurrentFileName;
 										}
 										//file length
 										if (lastFileLength >= 0)
 										{
-											UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+											UploadedList = UploadedList + "/" + lastFileLength.ToString();
 											lastFileLength = -1;
 										}
 
 										if (check != 0)
 										{
-											UploadedList = UploadedList.ToString() + "/" + check.ToString();
+											UploadedList = UploadedList + "/" + check.ToString();
 										}
 
 										CurrentFileName = string.Empty;
@@ -906,7 +906,7 @@ namespace DrameTec.FileUpload
 
 						if (foundAllContentLength + NetworkBytesNeeded > app.Context.Request.ContentLength)//protect from over read
 						{
-							NetworkBytesNeeded = (int) ((app.Context.Request.ContentLength - foundAllContentLength));
+							NetworkBytesNeeded = (int) (app.Context.Request.ContentLength - foundAllContentLength);
 						}
 						chunk = new byte[NetworkBytesNeeded];
 						readBytes = wr.ReadEntityBody(chunk, NetworkBytesNeeded);
@@ -945,7 +945,7 @@ namespace DrameTec.FileUpload
 											{
 
 												newFound = true;
-												if (CurrentFileName.ToString() != string.Empty)
+												if (CurrentFileName != string.Empty)
 												{
 													//i have uploadded previus file
 													long check = 0;
@@ -956,11 +956,11 @@ namespace DrameTec.FileUpload
 														cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 														lastFileLength = cLength;
 
-														check = checkFileLength(CurrentFileName.ToString(), cLength);
+														check = checkFileLength(CurrentFileName, cLength);
 
 														if (check != 0)//abort
 														{
-															stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+															stopRequest(guid, CurrentFileName, check, lastFileLength);
 															ms.Position = deleteFrom;
 															ms.Write(new byte[2] {
 														13,
@@ -978,26 +978,26 @@ namespace DrameTec.FileUpload
 														deleteFrom = -1;
 													}
 													//next
-													if (UploadedList.ToString() == string.Empty)
+													if (UploadedList == string.Empty)
 													{
-														UploadedList = CurrentFileName.ToString();
+														UploadedList = CurrentFileName;
 													}
 													else
 													{
-														UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
+														UploadedList = UploadedList + "\\n" + CurrentFileName;
 													}
 													//file length
 
 
 													if (lastFileLength >= 0)
 													{
-														UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+														UploadedList = UploadedList + "/" + lastFileLength.ToString();
 														lastFileLength = -1;
 													}
 
 													if (check != 0)
 													{
-														UploadedList = UploadedList.ToString() + "/" + check.ToString();
+														UploadedList = UploadedList + "/" + check.ToString();
 													}
 
 												}
@@ -1019,11 +1019,11 @@ namespace DrameTec.FileUpload
 											cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 											lastFileLength = cLength;
 
-											long check = checkFileLength(CurrentFileName.ToString(), cLength);
+											long check = checkFileLength(CurrentFileName, cLength);
 
 											if (check != 0)//abort
 											{
-												stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+												stopRequest(guid, CurrentFileName, check, lastFileLength);
 												ms.Position = deleteFrom;
 												ms.Write(new byte[2] {
 												13,
@@ -1035,27 +1035,27 @@ namespace DrameTec.FileUpload
 												haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
 											}
-											if (CurrentFileName.ToString() != string.Empty)
+											if (CurrentFileName != string.Empty)
 											{
 												//next
-												if (UploadedList.ToString() == string.Empty)
+												if (UploadedList == string.Empty)
 												{
-													UploadedList = CurrentFileName.ToString();
+													UploadedList = CurrentFileName;
 												}
 												else
 												{
-													UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
+													UploadedList = UploadedList + "\\n" + CurrentFileName;
 												}
 												//file length
 												if (lastFileLength >= 0)
 												{
-													UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+													UploadedList = UploadedList + "/" + lastFileLength.ToString();
 													lastFileLength = -1;
 												}
 
 												if (check != 0)
 												{
-													UploadedList = UploadedList.ToString() + "/" + check.ToString();
+													UploadedList = UploadedList + "/" + check.ToString();
 												}
 
 
@@ -1079,11 +1079,11 @@ namespace DrameTec.FileUpload
 										cLength = separatorStart + haveAllReadLength - numBytes - lastEndBlankLine - 2;
 										lastFileLength = cLength;
 
-										long check = checkFileLength(CurrentFileName.ToString(), cLength);
+										long check = checkFileLength(CurrentFileName, cLength);
 
 										if (check != 0)//abort
 										{
-											stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+											stopRequest(guid, CurrentFileName, check, lastFileLength);
 											ms.Position = deleteFrom;
 											ms.Write(new byte[2] {
 												13,
@@ -1094,27 +1094,27 @@ namespace DrameTec.FileUpload
 											ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
 											haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 										}
-										if (CurrentFileName.ToString() != string.Empty)
+										if (CurrentFileName != string.Empty)
 										{
 											//next
-											if (UploadedList.ToString() == string.Empty)
+											if (UploadedList == string.Empty)
 											{
-												UploadedList = CurrentFileName.ToString();
+												UploadedList = CurrentFileName;
 											}
 											else
 											{
-												UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
+												UploadedList = UploadedList + "\\n" + CurrentFileName;
 											}
 											//file length
 											if (lastFileLength >= 0)
 											{
-												UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+												UploadedList = UploadedList + "/" + lastFileLength.ToString();
 												lastFileLength = -1;
 											}
 
 											if (check != 0)
 											{
-												UploadedList = UploadedList.ToString() + "/" + check.ToString();
+												UploadedList = UploadedList + "/" + check.ToString();
 											}
 
 
@@ -1152,31 +1152,31 @@ namespace DrameTec.FileUpload
 						long last = app.Context.Request.ContentLength - lastEndBlankLine;
 						lastEndBlankLine = -1;
 						lastFileLength = last;
-						long check = checkFileLength(CurrentFileName.ToString(), last);
+						long check = checkFileLength(CurrentFileName, last);
 
 						if (check != 0)//abort
 						{
-							stopRequest(guid, CurrentFileName.ToString(), check, lastFileLength);
+							stopRequest(guid, CurrentFileName, check, lastFileLength);
 
 						}
 
 					}
 
-					if (CurrentFileName.ToString() != string.Empty)
+					if (CurrentFileName != string.Empty)
 					{
 						//next
-						if (UploadedList.ToString() == string.Empty)
+						if (UploadedList == string.Empty)
 						{
-							UploadedList = CurrentFileName.ToString();
+							UploadedList = CurrentFileName;
 						}
 						else
 						{
-							UploadedList = UploadedList.ToString() + "\\n" + CurrentFileName.ToString();
+							UploadedList = UploadedList + "\\n" + CurrentFileName;
 						}
 						//file length
 						if (lastFileLength >= 0)
 						{
-							UploadedList = UploadedList.ToString() + "/" + lastFileLength.ToString();
+							UploadedList = UploadedList + "/" + lastFileLength.ToString();
 							lastFileLength = -1;
 						}
 
@@ -1226,7 +1226,6 @@ namespace DrameTec.FileUpload
 			HttpApplication app = (HttpApplication)sender;
 			if (IsUploadPages(app.Context))
 			{
-				HttpContext context = app.Context;
 				string guid = app.Context.Request.QueryString[sessionPropertyName];
 				if (checkKey(guid))
 				{
@@ -1472,7 +1471,7 @@ namespace DrameTec.FileUpload
 			}
 			if (enabled && needWait)
 			{
-				if (((!isOpera)) || GetPoller(guid).ToString() == "1")
+				if (!isOpera || GetPoller(guid).ToString() == "1")
 				{
 					//wait answer from poller
 					DateTime deadline = DateTime.Now.AddSeconds(60);
