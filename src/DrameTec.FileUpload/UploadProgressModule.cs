@@ -732,11 +732,7 @@ namespace DrameTec.FileUpload
 														CurrentSize = separatorStart;
 														stopRequest(guid, CurrentFileName, check, lastFileLength);
 														ms.Position = deleteFrom;
-														ms.Write(new byte[2] {
-													13,
-													10
-												}
-														, 0, 2);
+														ms.Write(new byte[2] { 13, 10 }, 0, 2);
 														ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
 														haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
@@ -793,11 +789,7 @@ namespace DrameTec.FileUpload
 											CurrentSize = separatorStart;
 											stopRequest(guid, CurrentFileName, check, lastFileLength);
 											ms.Position = deleteFrom;
-											ms.Write(new byte[2] {
-											13,
-											10
-										}
-											, 0, 2);
+											ms.Write(new byte[2] { 13, 10 }, 0, 2);
 											ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
 											haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
@@ -855,11 +847,7 @@ namespace DrameTec.FileUpload
 										CurrentSize = separatorStart;
 										stopRequest(guid, CurrentFileName, check, lastFileLength);
 										ms.Position = deleteFrom;
-										ms.Write(new byte[2] {
-										13,
-										10
-									}
-										, 0, 2);
+										ms.Write(new byte[2] { 13, 10 }, 0, 2);
 										ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
 										haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
 
@@ -962,11 +950,7 @@ namespace DrameTec.FileUpload
 														{
 															stopRequest(guid, CurrentFileName, check, lastFileLength);
 															ms.Position = deleteFrom;
-															ms.Write(new byte[2] {
-														13,
-														10
-													}
-															, 0, 2);
+															ms.Write(new byte[2] { 13, 10 }, 0, 2);
 
 															ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
 															haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
@@ -1025,11 +1009,7 @@ namespace DrameTec.FileUpload
 											{
 												stopRequest(guid, CurrentFileName, check, lastFileLength);
 												ms.Position = deleteFrom;
-												ms.Write(new byte[2] {
-												13,
-												10
-											}
-												, 0, 2);
+												ms.Write(new byte[2] { 13, 10 }, 0, 2);
 
 												ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
 												haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
@@ -1085,11 +1065,7 @@ namespace DrameTec.FileUpload
 										{
 											stopRequest(guid, CurrentFileName, check, lastFileLength);
 											ms.Position = deleteFrom;
-											ms.Write(new byte[2] {
-												13,
-												10
-											}
-											, 0, 2);
+											ms.Write(new byte[2] { 13, 10 }, 0, 2);
 
 											ms.Write(contentBuffer, (int) separatorStart, (int) (numBytes - separatorStart));
 											haveAllReadLength -= separatorStart + haveAllReadLength - numBytes - deleteFrom - 2;
