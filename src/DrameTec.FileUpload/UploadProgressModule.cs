@@ -184,7 +184,7 @@ namespace DrameTec.FileUpload
 				return p_keys;
 			}
 		}
-		//remove epired keys
+		//remove expired keys
 		private static void checkOldKeys()
 		{
 			bool cont = true;
@@ -593,11 +593,11 @@ namespace DrameTec.FileUpload
 			app.Error += new EventHandler(context_Error);
 			app.EndRequest += new EventHandler(context_EndRequest);
 		}
-		//current key evant key entry
+		//current request key entry
 		private Key currentKey;
-		//buffer content for analysig
+		//buffer content for analysing
 		private byte[] byteHeader;
-		//arams for uploading control
+		//params for uploading control
 		private AllowedFileFormats AllowedFiles;
 		//mark opera
 		private bool isOpera;
