@@ -85,8 +85,8 @@ namespace DrameTec.FileUpload
 
 		// real useful methods
 	  
-		// loads _objDTE with reference to MSDEV
-        private void GetMSDEVFromGIT(string left, string right)
+		// loads _oDTE with reference to MSDEV
+        private void GetMSDEVFromROT(string left, string right)
         {
             try
             {
@@ -128,7 +128,7 @@ namespace DrameTec.FileUpload
 
 			try
 			{
-				GetMSDEVFromGIT("!VisualStudio.DTE.8",
+				GetMSDEVFromROT("!VisualStudio.DTE.8",
 					System.Diagnostics.Process.GetCurrentProcess().Id.ToString()
 				);
 
