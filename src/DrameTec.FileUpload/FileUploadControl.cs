@@ -398,12 +398,12 @@ namespace DrameTec.FileUpload{
       string str = TimeFormat;
       if(str.Length == 0)
         str = "%HOURS%:%MINUTES%:%SECONDS%s";
-      Regex regexPath = new Regex("%HOURS%", RegexOptions.Compiled);
-      str = regexPath.Replace(str, "00");
-      regexPath = new Regex("%MINUTES%", RegexOptions.Compiled);
-      str = regexPath.Replace(str, "00");
-      regexPath = new Regex("%SECONDS%", RegexOptions.Compiled);
-			str = regexPath.Replace(str, "10");
+      Regex regexPlaceholder = new Regex("%HOURS%", RegexOptions.Compiled);
+      str = regexPlaceholder.Replace(str, "00");
+      regexPlaceholder = new Regex("%MINUTES%", RegexOptions.Compiled);
+      str = regexPlaceholder.Replace(str, "00");
+      regexPlaceholder = new Regex("%SECONDS%", RegexOptions.Compiled);
+			str = regexPlaceholder.Replace(str, "10");
       return str;
     }
 
