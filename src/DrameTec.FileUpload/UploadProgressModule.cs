@@ -1242,9 +1242,9 @@ namespace DrameTec.FileUpload
 			if (readedFrom > 0)
 			{
 				long plusFrom = readedFrom;
-				long plusLLength = length - (readedFrom - from);
+				long plusLength = length - (readedFrom - from);
 				// Find the next CRLF.
-				long endOfLine = searchCrLf(data, plusFrom, plusLLength);
+				long endOfLine = searchCrLf(data, plusFrom, plusLength);
 				if (endOfLine > 2)
 				{
 					ret = endOfLine;
@@ -1272,15 +1272,15 @@ namespace DrameTec.FileUpload
 						found = new String(chars);
 						readedFrom = ret;
 						plusFrom = readedFrom;
-						plusLLength = length - (readedFrom - from);
-						endOfLine = searchCrLf(data, plusFrom, plusLLength);
+						plusLength = length - (readedFrom - from);
+						endOfLine = searchCrLf(data, plusFrom, plusLength);
 						if (endOfLine > 2)
 						{
 							ret = endOfLine;
 							readedFrom = ret;
 							plusFrom = readedFrom;
-							plusLLength = length - (readedFrom - from);
-							endOfLine = searchCrLf(data, plusFrom, plusLLength);
+							plusLength = length - (readedFrom - from);
+							endOfLine = searchCrLf(data, plusFrom, plusLength);
 							if (endOfLine > 2)
 							{
 								ret = endOfLine;
@@ -1322,13 +1322,13 @@ namespace DrameTec.FileUpload
 		private long searchSeparator(string separator, byte[] data, long from, long length, out string found, out long separatorStarted)
 		{
 			long plusFrom = from;
-			long plusLLength = length;
+			long plusLength = length;
 			long ret = -1;
 			separatorStarted = -1;
 			found = null;
 			while (true)
 			{
-				long endOfLine = searchCrLf(data, plusFrom, plusLLength);
+				long endOfLine = searchCrLf(data, plusFrom, plusLength);
 				if (endOfLine < 2)
 				{
 					break;
@@ -1353,7 +1353,7 @@ namespace DrameTec.FileUpload
 					break;
 				}
 
-				plusLLength -= (ret - plusFrom);
+				plusLength -= (ret - plusFrom);
 				plusFrom = ret;
 			}
 			return ret;
@@ -1363,15 +1363,15 @@ namespace DrameTec.FileUpload
 		/// </summary>
 		/// <param name="data">Readed content</param>
 		/// <param name="offset">Start index of search</param>
-		/// <param name="availLenght">Length to search in</param>
+		/// <param name="availLength">Length to search in</param>
 		/// <returns>Index of edn of string</returns>
-		private long searchCrLf(byte[] data, long offset, long availLenght)
+		private long searchCrLf(byte[] data, long offset, long availLength)
 		{
-			for (long cursor = 0; cursor < availLenght; cursor++)
+			for (long cursor = 0; cursor < availLength; cursor++)
 			{
 				if (data[offset + cursor] == 13)//be
 				{
-					if (cursor + 1 < availLenght)
+					if (cursor + 1 < availLength)
 						if (data[offset + 1 + cursor] == 10)//end
 						{
 							return offset + cursor + 2;
